@@ -6,6 +6,7 @@ using System.IO;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using iTWO.Interfaces.Helper;
+using Zallavex.ITwoConnector.Properties;
 
 namespace Zallavex.ITwoConnector
 {

@@ -379,9 +379,9 @@ namespace Zallavex.ITwoConnector
 
             if (trayIcon != null)
             {
-                // NotifyIcon.Text accepts at most 63 characters and throws beyond that, so a long
-                // status string will fail here.
-                trayIcon.Text = $"Zallavex iTWO Connector - {status}";
+                // NotifyIcon.Text accepts at most 63 characters, so a longer text is cut to that.
+                var trayText = $"Zallavex iTWO Connector - {status}";
+                trayIcon.Text = trayText.Length > 63 ? trayText.Substring(0, 63) : trayText;
             }
         }
 

@@ -70,25 +70,16 @@ namespace Zallavex.ITwoConnector
             LoggingService.Log("Opening browser to: " + url);
             try
             {
-                // With UseShellExecute the URL opens in the default browser. Process.Start can
-                // return null when an existing process handles the request, and this is treated as
-                // failure.
+                // With UseShellExecute the URL opens in the default browser. Process.Start returns
+                // null when an already running browser takes the URL, so only an exception counts
+                // as a failed launch.
                 var processInfo = new ProcessStartInfo
                 {
                     FileName = url,
                     UseShellExecute = true
                 };
 
-                var process = Process.Start(processInfo);
-
-                if (process == null)
-                {
-                    LoggingService.LogError("Failed to open browser", new Exception("Process.Start returned null"));
-                    if (onBrowserLaunchFailed != null)
-                    {
-                        onBrowserLaunchFailed(url);
-                    }
-                }
+                Process.Start(processInfo);
             }
             catch (Exception ex)
             {

@@ -46,7 +46,15 @@ namespace iTWO.Interfaces.Helper
 
         public bool MultiExecute(List<BaselineCmdInfo> commands)
         {
-            throw new NotSupportedException();
+            foreach (var command in commands)
+            {
+                command.Status = this.Execute(command.Cmd, command.ObjPath, command.InputFile, command.OutputFile, command.Data, command.maxDuration, command.returnDialogOK);
+                if (command.Status != 0)
+                {
+                    return false;
+                }
+            }
+            return true;
         }
 
         private XmlDocument CreateCommand(string command, string objectPath, string inputFile, string outputFile, string data, bool returnDialogOK)
