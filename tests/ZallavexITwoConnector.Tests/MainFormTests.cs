@@ -1,3 +1,6 @@
+using System;
+using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
@@ -113,6 +116,32 @@ namespace Zallavex.ITwoConnector.Tests
             finally
             {
                 Close(mainForm);
+            }
+        }
+
+        [Fact]
+        public void ViewLogsOpensLogFolderInExplorer()
+        {
+            // An explorer.exe of the test's own, first on PATH, notes the folder it is given.
+            var bin = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+            var opened = Path.Combine(bin, "opened");
+            Directory.CreateDirectory(bin);
+            File.WriteAllText(Path.Combine(bin, "explorer.exe"), $"#!/bin/sh\necho \"$1\" > '{opened}'\n");
+            Process.Start("chmod", $"+x {Path.Combine(bin, "explorer.exe")}").WaitForExit();
+            var path = Environment.GetEnvironmentVariable("PATH");
+            Environment.SetEnvironmentVariable("PATH", bin + Path.PathSeparator + path);
+            var mainForm = Start();
+            try
+            {
+                OnUi(() => ((Button)Dashboard().Controls["btnViewLogs"]).PerformClick());
+                Assert.True(WaitFor(() => File.Exists(opened)));
+                Assert.Equal(LoggingService.GetLogDirectory(), File.ReadAllText(opened).Trim());
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("PATH", path);
+                Close(mainForm);
+                Directory.Delete(bin, true);
             }
         }
 

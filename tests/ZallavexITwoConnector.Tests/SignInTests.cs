@@ -30,18 +30,23 @@ namespace Zallavex.ITwoConnector.Tests
         }
 
         [Fact]
-        public async Task CancelledSignInEndsCancelled()
+        public async Task PendingSignInReopensPageAndCancels()
         {
             using (var backend = StartBackend())
             {
                 var oauth = new OAuthService();
+                string reopened = null;
                 var result = SignInAsync(oauth, backend, url =>
                 {
+                    Assert.True(oauth.IsOAuthFlowActive);
+                    oauth.ReopenSignInPage(again => reopened = again);
+                    Assert.Equal(url, reopened);
                     oauth.CancelActiveFlow();
                     return Task.CompletedTask;
                 });
 
                 Assert.Equal(OAuthResult.Cancelled, await result);
+                Assert.NotNull(reopened);
                 Assert.False(oauth.IsOAuthFlowActive);
             }
         }
