@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Threading.Tasks;
 using Xunit;
-using Zallavex.ITwoConnector.Models;
 using static Zallavex.ITwoConnector.Tests.TestSupport;
 
 namespace Zallavex.ITwoConnector.Tests
@@ -14,9 +13,7 @@ namespace Zallavex.ITwoConnector.Tests
         {
             using (var backend = StartBackend())
             {
-                var oauth = new OAuthService();
-                Assert.Equal(OAuthResult.Success, await SignInAsync(oauth, backend));
-                var token = Properties.Settings.Default.AuthToken;
+                var token = await SignedInTokenAsync(backend);
                 File.WriteAllText(Path.Combine(backend.BoqFolder, "b2.x84"), "<GAEB>b2</GAEB>");
                 var service = new BoqDownloadService();
 

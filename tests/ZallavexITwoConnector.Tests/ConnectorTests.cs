@@ -30,9 +30,9 @@ namespace Zallavex.ITwoConnector.Tests
         /// <summary>Signs in through the stand-in and connects with the stored token.</summary>
         private async Task<string> ConnectAsync()
         {
-            Assert.Equal(Models.OAuthResult.Success, await SignInAsync(new OAuthService(), backend));
+            var token = await SignedInTokenAsync(backend);
             Settings.Default.ApiUrl = backend.HttpUrl;
-            await connector.StartConnectorAsync(Settings.Default.AuthToken, backend.ServerUrl, "V25");
+            await connector.StartConnectorAsync(token, backend.ServerUrl, "V25");
             Take(statuses, s => s == "Connected");
             return Take(backend.Received, m => m.Contains("initialized"));
         }

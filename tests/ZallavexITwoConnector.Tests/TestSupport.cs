@@ -68,6 +68,13 @@ namespace Zallavex.ITwoConnector.Tests
             return oauth.LoginAsync(backend.HttpUrl, backend.HttpUrl, url => Task.Run(() => (browse ?? Browse)(url)));
         }
 
+        /// <summary>Signs in as above and returns the token that the connector stored.</summary>
+        public static async Task<string> SignedInTokenAsync(ZallavexBackend backend)
+        {
+            Assert.Equal(OAuthResult.Success, await SignInAsync(new OAuthService(), backend));
+            return Properties.Settings.Default.AuthToken;
+        }
+
         public static Task Browse(string url)
         {
             return browser.GetAsync(url);
