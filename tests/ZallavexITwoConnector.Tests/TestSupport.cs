@@ -53,7 +53,6 @@ namespace Zallavex.ITwoConnector.Tests
         /// <summary>Starts the stand-in on free ports, with a BoQ folder of its own.</summary>
         public static ZallavexBackend StartBackend()
         {
-            OnUi(() => { });
             var boqFolder = Path.Combine(Path.GetTempPath(), "boq-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(boqFolder);
             var backend = new ZallavexBackend(boqFolder);
