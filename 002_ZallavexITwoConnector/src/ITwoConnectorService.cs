@@ -235,6 +235,7 @@ namespace Zallavex.ITwoConnector
             catch (Exception ex)
             {
                 LoggingService.LogError($"Error executing iTWO command: {request.ITwoCommand}", ex);
+                iTwoCommand?.CloseChannel();
                 SendResponse("error", $"Error executing iTWO command: {ex.Message}", null, request.RequestId);
             }
             finally

@@ -99,9 +99,9 @@ namespace Zallavex.ITwoConnector
                 // Attempt reconnect if not closed manually
                 if (!manualDisconnect)
                 {
-                    // The instance is captured so WaitAndReconnect can tell, after the delay,
-                    // whether a newer socket has replaced this one.
-                    var closedWebSocket = webSocket; // Capture WebSocket instance
+                    // The closed instance is captured so WaitAndReconnect can tell, after the
+                    // delay, whether a newer socket has replaced this one.
+                    var closedWebSocket = (WebSocket)sender; // Capture WebSocket instance
                     // Fire-and-forget. WaitAndReconnect catches its own connect failures.
                     _ = WaitAndReconnect(closedWebSocket);
                 }
@@ -137,7 +137,7 @@ namespace Zallavex.ITwoConnector
             {
                 // This reuses the same instance, so the handlers attached in ConnectToServer stay
                 // in effect.
-                webSocket.Connect();
+                closedWebSocket.Connect();
             }
             catch (Exception ex)
             {
@@ -149,9 +149,10 @@ namespace Zallavex.ITwoConnector
         public void DisconnectFromServer()
         {
             manualDisconnect = true;
-            // Only an open socket is closed and dropped. In other states, setting manualDisconnect
-            // still cancels any pending reconnect.
-            if (webSocket != null && webSocket.ReadyState == WebSocketState.Open)
+            // An open socket, or one still connecting (Close waits for its handshake to end), is
+            // closed and dropped. A closed one is left; setting manualDisconnect still cancels
+            // any pending reconnect.
+            if (webSocket != null && (webSocket.ReadyState == WebSocketState.Open || webSocket.ReadyState == WebSocketState.Connecting))
             {
                 try
                 {
@@ -255,8 +256,8 @@ namespace Zallavex.ITwoConnector
         private void HandleDeadConnection()
         {
             // Closing triggers OnClose, which stops the timer and, since manualDisconnect is
-            // false, schedules a reconnect.
-            webSocket.Close();
+            // false, schedules a reconnect. The socket is gone when a disconnect came first.
+            webSocket?.Close();
         }
 
 

@@ -13,9 +13,11 @@ namespace iTWO.Interfaces.Helper
             if (loggingLevel == EBaselineTaskLoggingLevel.Error)
             {
                 // The throwaway topmost form is the owner so the error box appears above other
-                // windows; the message box blocks until OK is pressed.
-                var form = new System.Windows.Forms.Form { TopMost = true, TopLevel = true };
-                MessageBox.Show(form, message, "", MessageBoxButtons.OK, MessageBoxIcon.Hand);
+                // windows; the message box blocks until OK is pressed, then the form is disposed.
+                using (var form = new System.Windows.Forms.Form { TopMost = true, TopLevel = true })
+                {
+                    MessageBox.Show(form, message, "", MessageBoxButtons.OK, MessageBoxIcon.Hand);
+                }
             }
         }
     }

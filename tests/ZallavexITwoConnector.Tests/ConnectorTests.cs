@@ -1,6 +1,10 @@
 using System;
 using System.Collections.Concurrent;
 using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -71,6 +75,41 @@ namespace Zallavex.ITwoConnector.Tests
             backend.DropConnections();
             Take(statuses, s => s == "Waiting to reconnect...");
             Take(statuses, s => s == "Connected");
+        }
+
+        /// <summary>Relays one connection from 127.0.0.2 to the stand-in's wss port (the stand-in
+        /// wants its own port in the Host header); the stand-in's side of the handshake is held
+        /// back until released, so the connector stays in its connecting state.</summary>
+        private string HeldRelay(ManualResetEventSlim accepted, ManualResetEventSlim released)
+        {
+            var listener = new TcpListener(IPAddress.Parse("127.0.0.2"), backend.WssPort);
+            listener.Start();
+            Task.Run(() =>
+            {
+                var client = listener.AcceptTcpClient().GetStream();
+                listener.Stop();
+                var server = new TcpClient("localhost", backend.WssPort).GetStream();
+                accepted.Set();
+                Task.Run(() => client.CopyTo(server));
+                released.Wait();
+                server.CopyTo(client);
+            });
+            return $"wss://127.0.0.2:{backend.WssPort}{ZallavexBackend.ConnectorPath}";
+        }
+
+        [Fact]
+        public async Task StopWhileConnectingClosesTheSocket()
+        {
+            var token = await SignedInTokenAsync(backend);
+            var accepted = new ManualResetEventSlim();
+            var released = new ManualResetEventSlim();
+            var start = connector.StartConnectorAsync(token, HeldRelay(accepted, released), "V25");
+            Assert.True(accepted.Wait(TimeSpan.FromSeconds(10)));
+
+            _ = Task.Delay(1000).ContinueWith(t => released.Set());
+            connector.StopConnector();
+            await start;
+            Assert.Equal("Disconnected", statuses.Last());
         }
 
         [Fact]
