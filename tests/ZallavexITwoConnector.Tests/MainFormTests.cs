@@ -134,7 +134,8 @@ namespace Zallavex.ITwoConnector.Tests
             try
             {
                 OnUi(() => ((Button)Dashboard().Controls["btnViewLogs"]).PerformClick());
-                Assert.True(WaitFor(() => File.Exists(opened)));
+                // The file exists as soon as the shell opens it, before the folder is written.
+                Assert.True(WaitFor(() => File.Exists(opened) && File.ReadAllText(opened).EndsWith("\n")));
                 Assert.Equal(LoggingService.GetLogDirectory(), File.ReadAllText(opened).Trim());
             }
             finally
