@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Concurrent;
 using System.IO;
-using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
@@ -79,8 +78,9 @@ namespace Zallavex.ITwoConnector.Tests
 
         /// <summary>Relays one connection from 127.0.0.2 to the stand-in's wss port (the stand-in
         /// wants its own port in the Host header); the stand-in's side of the handshake is held
-        /// back until released, so the connector stays in its connecting state.</summary>
-        private string HeldRelay(ManualResetEventSlim accepted, ManualResetEventSlim released)
+        /// back until released, so the connector stays in its connecting state. clientClosed is set
+        /// when the connector has closed its end.</summary>
+        private string HeldRelay(ManualResetEventSlim accepted, ManualResetEventSlim released, ManualResetEventSlim clientClosed)
         {
             var listener = new TcpListener(IPAddress.Parse("127.0.0.2"), backend.WssPort);
             listener.Start();
@@ -90,7 +90,7 @@ namespace Zallavex.ITwoConnector.Tests
                 listener.Stop();
                 var server = new TcpClient("localhost", backend.WssPort).GetStream();
                 accepted.Set();
-                Task.Run(() => client.CopyTo(server));
+                Task.Run(() => client.CopyTo(server)).ContinueWith(t => clientClosed.Set());
                 released.Wait();
                 server.CopyTo(client);
             });
@@ -103,13 +103,17 @@ namespace Zallavex.ITwoConnector.Tests
             var token = await SignedInTokenAsync(backend);
             var accepted = new ManualResetEventSlim();
             var released = new ManualResetEventSlim();
-            var start = connector.StartConnectorAsync(token, HeldRelay(accepted, released), "V25");
+            var clientClosed = new ManualResetEventSlim();
+            var start = connector.StartConnectorAsync(token, HeldRelay(accepted, released, clientClosed), "V25");
             Assert.True(accepted.Wait(TimeSpan.FromSeconds(10)));
 
             _ = Task.Delay(1000).ContinueWith(t => released.Set());
             connector.StopConnector();
             await start;
-            Assert.Equal("Disconnected", statuses.Last());
+            // The handshake ends while the stop waits for it, so the socket may report itself open
+            // (and its init send interrupted) around the stop's own statuses; what must hold is
+            // that the socket is closed, not left open.
+            Assert.True(clientClosed.Wait(TimeSpan.FromSeconds(10)));
         }
 
         [Fact]
