@@ -121,11 +121,11 @@ namespace CALBETO.iTWO.ServiceClient
 				proxy == null ||
 				proxy.State != CommunicationState.Opened)
 			{
-				Trace.WriteLine("##BaselineServices-TestChannel => false");
+				Trace.WriteLine(LogPrefix + "TestChannel => false");
 				return false;
 			}
 
-			Trace.WriteLine("##BaselineServices-TestChannel => true");
+			Trace.WriteLine(LogPrefix + "TestChannel => true");
 			return true;
 		}
 

@@ -56,9 +56,9 @@ namespace Zallavex.ITwoConnector
 
         private void SetupSingleInstanceEventMonitoring()
         {
-            // The name must match Program.ShowDashboardEventName, or a second launch cannot reach
-            // this instance. AutoReset means each signal wakes exactly one wait callback.
-            showDashboardEvent = new EventWaitHandle(false, EventResetMode.AutoReset, "ZallavexITwoConnectorShowDashboardEvent");
+            // A second launch signals this event by its name. AutoReset means each signal wakes
+            // exactly one wait callback.
+            showDashboardEvent = new EventWaitHandle(false, EventResetMode.AutoReset, Program.ShowDashboardEventName);
 
             // executeOnlyOnce is false, so the callback stays registered for every later launch
             // until it is unregistered in FormClosing.

@@ -52,8 +52,7 @@ namespace Zallavex.ITwoConnector
             // waiting for a challenge.
             webSocket.SetCredentials("authorization", authToken, true);
             
-            // This version string is repeated in the init message below. Change both together.
-            webSocket.SetCookie(new Cookie("Zallavex-Connector-Version", "1.0.10"));
+            webSocket.SetCookie(new Cookie("Zallavex-Connector-Version", Program.ConnectorVersion));
 
 
             // Set up event handlers
@@ -69,7 +68,7 @@ namespace Zallavex.ITwoConnector
                 var response = new CommandResponse
                 {
                     Status = "success",
-                    Message = "iTWO Connector v1.0.10 initialized",
+                    Message = $"iTWO Connector v{Program.ConnectorVersion} initialized",
                     Payload = new { 
                         ITwoVersion = ITwoVersion
                     },
