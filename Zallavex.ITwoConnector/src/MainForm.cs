@@ -37,12 +37,12 @@ namespace Zallavex.ITwoConnector
         public string ConnectionStatus { get; set; } = "Disconnected";
         public ConnectionStatusType ConnectionStatusType { get; set; } = ConnectionStatusType.Disconnected;
 
-        public MainForm(string _connectorVersion)
+        public MainForm(string connectorVersion)
         {
             // Settings are loaded before the services and tray icon are created, so AuthToken is
             // ready when MainForm_Load decides whether to auto-connect.
             LoadSettings();
-            this.connectorVersion = _connectorVersion;
+            this.connectorVersion = connectorVersion;
             connectorService = new ITwoConnectorService();
             oauthService = new OAuthService();
 

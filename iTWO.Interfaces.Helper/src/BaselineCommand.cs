@@ -64,20 +64,20 @@ namespace iTWO.Interfaces.Helper
             XmlDeclaration decl = doc.CreateXmlDeclaration("1.0", "UTF-8", null);
             doc.AppendChild(decl);
 
-            XmlElement commandsElemen = doc.CreateElement("ArribaExternalCmds");
+            XmlElement commandsElement = doc.CreateElement("ArribaExternalCmds");
             IntPtr mainWndHandle = Process.GetCurrentProcess().MainWindowHandle;
             if (mainWndHandle != IntPtr.Zero)
             {
-                commandsElemen.SetAttribute("ParentWnd", mainWndHandle.ToString());
+                commandsElement.SetAttribute("ParentWnd", mainWndHandle.ToString());
             }
-            doc.AppendChild(commandsElemen);
+            doc.AppendChild(commandsElement);
 
             XmlElement extCmdElement = doc.CreateElement("ExternalCmd");
             extCmdElement.SetAttribute("HideMessageBoxes", _hideMessageBoxes ? "1" : "0");
             extCmdElement.SetAttribute("HideDialogBoxes", _hideDialogBoxes ? "1" : "0");
             extCmdElement.SetAttribute("ReturnOK", returnDialogOK ? "1" : "0");
 
-            commandsElemen.AppendChild(extCmdElement);
+            commandsElement.AppendChild(extCmdElement);
 
             //Command
             XmlElement cmdElement = doc.CreateElement("Cmd");
