@@ -181,13 +181,13 @@ namespace Zallavex.ITwoConnector
                 var sw = Stopwatch.StartNew();
 
                 int result = iTwoCommand.Execute(
-                    request.ITwoCommand,     // command
-                    objectPath,              // objectPath
-                    inputFile,               // inputFileName
-                    outputFile,              // outputFileName
-                    request.Data,            // comData
-                    -1,                      // projectVersion
-                    false                    // bOverwriteVersion
+                    request.ITwoCommand,     // cmd
+                    objectPath,              // objPath
+                    inputFile,               // inputFile
+                    outputFile,              // outputFile
+                    request.Data,            // data
+                    -1,                      // maxDuration
+                    false                    // returnDialogOK
                 );
 
                 iTwoCommand.CloseChannel();
