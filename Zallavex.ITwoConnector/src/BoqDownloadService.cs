@@ -115,8 +115,7 @@ namespace Zallavex.ITwoConnector
                     return null;
                 }
 
-                var downloadUrl = result["data"]?["downloadURLForBillOfQuantities"]?.ToString();
-                return downloadUrl;
+                return result["data"]?["downloadURLForBillOfQuantities"]?.ToString();
             }
         }
 

@@ -153,8 +153,7 @@ namespace iTWO.Interfaces.Helper
                 else
                     startFile = startFileNode.InnerText;
 
-                int result = _baselineRemoteControl.ExecCmd(commandXml);
-                return result;
+                return _baselineRemoteControl.ExecCmd(commandXml);
             }
         }
 
